@@ -102,6 +102,14 @@ namespace PrivateBasement
             {
                 yield return gizmo;
             }
+
+            yield return new Command_Toggle
+            {
+                icon = OpenTex,
+                defaultLabel = "PrivateBasement_Skylight_Toggle".Translate(),
+                isActive = IsCommandActive,
+                toggleAction = ToggleSkylight
+            };
         }
 
         private bool IsCommandActive() => open;

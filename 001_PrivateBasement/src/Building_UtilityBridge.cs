@@ -175,6 +175,34 @@ namespace PrivateBasement
             {
                 yield return gizmo;
             }
+
+            yield return new Command_Action
+            {
+                icon = ToggleTex,
+                defaultLabel = "PrivateBasement_UtilityBridge_CycleState".Translate(),
+                defaultDesc = ("PrivateBasement_UtilityBridge_State_" + state.ToString()).Translate(),
+                action = CycleState
+            };
+            yield return new Command_Action
+            {
+                defaultLabel = "PrivateBasement_UtilityBridge_TransferRate".Translate(),
+                defaultDesc = string.Format("{0:N0} W", transferWatts),
+                action = OpenTransferRateMenu
+            };
+
+            if (DebugSettings.godMode)
+            {
+                yield return new Command_Action
+                {
+                    defaultLabel = "GodMode: Pair",
+                    action = OpenPairSelector
+                };
+                yield return new Command_Action
+                {
+                    defaultLabel = "GodMode: Unpair",
+                    action = Unpair
+                };
+            }
         }
 
         private void OpenPairSelector()

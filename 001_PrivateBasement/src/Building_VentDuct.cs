@@ -192,6 +192,28 @@ namespace PrivateBasement
             {
                 yield return gizmo;
             }
+
+            yield return new Command_Toggle
+            {
+                icon = ToggleTex,
+                defaultLabel = "PrivateBasement_VentDuct_Toggle".Translate(),
+                isActive = IsToggleActive,
+                toggleAction = ToggleOpen
+            };
+
+            if (DebugSettings.godMode)
+            {
+                yield return new Command_Action
+                {
+                    defaultLabel = "GodMode: Pair",
+                    action = OpenPairSelector
+                };
+                yield return new Command_Action
+                {
+                    defaultLabel = "GodMode: Unpair",
+                    action = Unpair
+                };
+            }
         }
 
         private bool IsToggleActive() => open;

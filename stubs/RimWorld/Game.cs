@@ -42,7 +42,7 @@ namespace Verse
         public GameInitData InitData = new GameInitData();
         public TickManager tickManager = new TickManager();
         public LetterStack letterStack = new LetterStack();
-        public WorldGrid worldGrid = new WorldGrid();
+        public WorldGrid worldGrid = new WorldGrid { tiles = { new Tile() } };
         public int nextMapID;
         private Map currentMap;
 

@@ -30,7 +30,7 @@ namespace Host
             started = true;
             if (configFolder != null) GenFilePaths.ConfigFolderPath = configFolder;
             string root = FindRoot();
-            string gameData = Path.GetDirectoryName(typeof(Thing).Assembly.Location);
+            string gameData = Path.GetDirectoryName(new Uri(typeof(Thing).Assembly.CodeBase).LocalPath);
             PlayDataLoader.LoadAllPlayData(gameData, Directory.GetDirectories(root, "00*_*").OrderBy(d => d), HostMods);
         }
 

@@ -61,15 +61,7 @@ namespace PrivateBasement.Tests
         public void PipeBridgeMovesUpToFiveUnitsPerNetAndReturnsOverflow()
         {
             TestGame.Start();
-            var net = new PipeNetDef { defName = "PB_TestPipeNet" };
-            if (DefDatabase<PipeNetDef>.GetNamedSilentFail(net.defName) == null)
-            {
-                DefDatabase<PipeNetDef>.Add(net);
-                // The bridge's start-up runs again now that a pipe-net def is loaded.
-                PrivateBasementDefOf.PB_UtilityBridge.comps.RemoveAll(c => c is CompProperties_Resource);
-                typeof(PipeBridgeIntegration).TypeInitializer.Invoke(null, null);
-            }
-            net = DefDatabase<PipeNetDef>.GetNamed("PB_TestPipeNet");
+            PipeNetDef net = DefDatabase<PipeNetDef>.GetNamed("HostResourceNet");
             Assert.Equal(DefDatabase<PipeNetDef>.DefCount, PrivateBasementDefOf.PB_UtilityBridge.comps.Count(c => c is CompProperties_Resource));
             Assert.Contains(net, PipeBridgeIntegration.AllPipeNetDefs);
 

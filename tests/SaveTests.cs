@@ -1,0 +1,56 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using RimWorld;
+using Verse;
+using Xunit;
+
+namespace PrivateBasement.Tests
+{
+    public class SaveTests
+    {
+        private static Game Load(string file)
+        {
+            var g = new Game();
+            Current.Game = g;
+            Scribe.LoadFromFile(file, "savegame", g);
+            foreach (Map m in g.maps) m.FinalizeLoading();
+            return g;
+        }
+
+        [Fact]
+        public void SavedGameKeepsHatchLockScheduleAndBasementTicksAndOldShiftsMigrate()
+        {
+            Map map = TestGame.NewGame();
+            Pawn p = TestGame.Colonist(map);
+            TestGame.Hatch(map).locked = false;
+            GameComponent_BasementShifts.Get.SetLocation(p, 7, BasementLocation.Basement);
+            Current.Game.GetComponent<PrivateBasementGameComponent>().basementTicks[p] = 500;
+            string file = Path.Combine(TestGame.ConfigFolder, "shift-save.xml");
+            Scribe.SaveToFile(file, "savegame", Current.Game);
+
+            Game g = Load(file);
+            Map map2 = g.maps[0];
+            Pawn p2 = map2.mapPawns.FreeColonistsSpawned.First(x => x.thingIDNumber == p.thingIDNumber);
+            Assert.False(TestGame.Hatch(map2).locked);
+            Assert.Equal(BasementLocation.Basement, GameComponent_BasementShifts.Get.GetLocation(p2, 7));
+            Assert.Equal(BasementLocation.Free, GameComponent_BasementShifts.Get.GetLocation(p2, 6));
+            var pbc = g.GetComponent<PrivateBasementGameComponent>();
+            Assert.True(pbc.isPrivateBasementGame);
+            Assert.Equal(500, pbc.basementTicks[p2]);
+
+            // The old format: "shifts" keyed by pawn reference strings.
+            string xml = File.ReadAllText(file).Replace("shiftsByID", "shifts");
+            xml = System.Text.RegularExpressions.Regex.Replace(xml, "<shifts><keys><li>(\\d+)</li>", "<shifts><keys><li>Thing_Human$1</li>");
+            File.WriteAllText(file, xml);
+            Game g3 = Load(file);
+            Pawn p3 = g3.maps[0].mapPawns.FreeColonistsSpawned.First(x => x.thingIDNumber == p.thingIDNumber);
+            Assert.Equal(BasementLocation.Basement, GameComponent_BasementShifts.Get.GetLocation(p3, 7));
+            Assert.Contains(Log.messages, m => m.Contains("Migrated 1 legacy"));
+
+            MethodInfo extract = typeof(GameComponent_BasementShifts).GetMethod("ExtractLegacyId", BindingFlags.NonPublic | BindingFlags.Static);
+            int Id(string s) => (int)extract.Invoke(null, new object[] { s });
+            Assert.Equal((12, 7, -1, -1, -1), (Id("Human_12"), Id("7"), Id("Thing_"), Id(""), Id("99999999999")));
+        }
+    }
+}

@@ -52,5 +52,19 @@ namespace PrivateBasement.Tests
             int Id(string s) => (int)extract.Invoke(null, new object[] { s });
             Assert.Equal((12, 7, -1, -1, -1), (Id("Human_12"), Id("7"), Id("Thing_"), Id(""), Id("99999999999")));
         }
+
+        [Fact]
+        public void SavedGameKeepsPairingsAcrossMapsAndTheMapSizePart()
+        {
+            var size = new ScenPart_PB_MapSize { def = DefDatabase<ScenPartDef>.AllDefs.First(d => d.scenPartClass == typeof(ScenPart_PB_MapSize)), mapSize = 75 };
+            Map map = TestGame.NewGame(Host.HostRunner.ModScenario().parts.Concat(new ScenPart[] { size }).ToArray());
+            Map basement = TestGame.EnterBasement(TestGame.Colonist(map));
+            string file = Path.Combine(TestGame.ConfigFolder, "pair-save.xml");
+            Scribe.SaveToFile(file, "savegame", Current.Game);
+            Game g = Load(file);
+            Assert.Equal(75, g.scenario.parts.OfType<ScenPart_PB_MapSize>().Single().mapSize);
+            Assert.Equal(2, g.maps.Count);
+            Assert.Same(g.maps[1], g.maps[0].listerThings.AllThings.OfType<Building_ShuttleElevator>().First(e => e.partner != null).partner.Map);
+        }
     }
 }

@@ -39,6 +39,16 @@ namespace PrivateBasement.Tests
             Assert.True(pbc.isPrivateBasementGame);
             Assert.Equal(500, pbc.basementTicks[p2]);
 
+            // Short data fills the first hours, empty data none.
+            string saved = File.ReadAllText(file), h = "<h>AAAAAAAAAAIAAAAAAAAAAAAAAAAAAAAA</h>";
+            foreach (var (value, hour1) in new[] { ("AAI=", BasementLocation.Basement), ("", BasementLocation.Free) })
+            {
+                File.WriteAllText(file, saved.Replace(h, "<h>" + value + "</h>"));
+                Pawn ps = Load(file).maps[0].mapPawns.FreeColonistsSpawned.First(x => x.thingIDNumber == p.thingIDNumber);
+                Assert.Equal((hour1, BasementLocation.Free), (GameComponent_BasementShifts.Get.GetLocation(ps, 1), GameComponent_BasementShifts.Get.GetLocation(ps, 7)));
+            }
+            File.WriteAllText(file, saved);
+
             // The old format: "shifts" keyed by pawn reference strings.
             string xml = File.ReadAllText(file).Replace("shiftsByID", "shifts");
             xml = System.Text.RegularExpressions.Regex.Replace(xml, "<shifts><keys><li>(\\d+)</li>", "<shifts><keys><li>Thing_Human$1</li>");
@@ -59,12 +69,23 @@ namespace PrivateBasement.Tests
             var size = new ScenPart_PB_MapSize { def = DefDatabase<ScenPartDef>.AllDefs.First(d => d.scenPartClass == typeof(ScenPart_PB_MapSize)), mapSize = 75 };
             Map map = TestGame.NewGame(Host.HostRunner.ModScenario().parts.Concat(new ScenPart[] { size }).ToArray());
             Map basement = TestGame.EnterBasement(TestGame.Colonist(map));
+            TestGame.Tick(60);
+            var bridge = map.listerThings.AllThings.OfType<Building_UtilityBridge>().Single();
+            TestGame.Click(TestGame.Gizmo(bridge, "PrivateBasement_UtilityBridge_CycleState"));
+            var vent = TestGame.Spawn<Building_VentDuct>(PrivateBasementDefOf.PB_VentDuct, new IntVec3(10, 0, 10), map, Faction.OfPlayer);
+            TestGame.Spawn<Building_VentDuct>(PrivateBasementDefOf.PB_VentDuct, new IntVec3(10, 0, 10), basement, Faction.OfPlayer);
+            TestGame.Tick(60);
+            TestGame.Click(TestGame.Gizmo(vent, "PrivateBasement_VentDuct_Toggle"));
             string file = Path.Combine(TestGame.ConfigFolder, "pair-save.xml");
             Scribe.SaveToFile(file, "savegame", Current.Game);
             Game g = Load(file);
             Assert.Equal(75, g.scenario.parts.OfType<ScenPart_PB_MapSize>().Single().mapSize);
             Assert.Equal(2, g.maps.Count);
             Assert.Same(g.maps[1], g.maps[0].listerThings.AllThings.OfType<Building_ShuttleElevator>().First(e => e.partner != null).partner.Map);
+            var bridge2 = g.maps[0].listerThings.AllThings.OfType<Building_UtilityBridge>().Single();
+            var vent2 = g.maps[0].listerThings.AllThings.OfType<Building_VentDuct>().Single();
+            Assert.Equal((UtilityBridgeState.ToSurface, g.maps[1]), (bridge2.state, bridge2.partner.Map));
+            Assert.Equal((false, g.maps[1]), (vent2.open, vent2.partner.Map));
         }
     }
 }

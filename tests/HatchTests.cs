@@ -102,6 +102,43 @@ namespace PrivateBasement.Tests
             Assert.True(TestGame.TickUntil(() => pawn.Map == map));
         }
 
+        /// <summary>The thing of the named def whose footprint starts at the room's local column and row, as the gen step counts them.</summary>
+        private static Thing Placed(Map map, string defName, IntVec3 room, int col, int row) =>
+            map.listerThings.ThingsOfDef(DefDatabase<ThingDef>.GetNamed(defName)).FirstOrDefault(t =>
+                t.OccupiedRect().minX == room.x + col - 7 && t.OccupiedRect().minZ == room.z + 7 - row);
+
+        [Fact]
+        public void PrefabBasementFurnishesLivingHydroponicsCryoAndRitualRoomsWithUtilitiesAndWater()
+        {
+            Map b = TestGame.EnterBasement(TestGame.Colonist(TestGame.NewGame()));
+            IntVec3 c = b.Center, living = c + new IntVec3(-12, 0, 0), cryo = c + new IntVec3(12, 0, 0), ritual = c + new IntVec3(12, 0, 12);
+            Assert.Equal(200, b.Size.x);
+            foreach (var (def, col, row) in new[] { ("Bed", 2, 2), ("Bed", 2, 4), ("Bed", 2, 6), ("Table2x2c", 9, 5), ("DiningChair", 9, 3),
+                ("DiningChair", 10, 3), ("DiningChair", 9, 6), ("DiningChair", 10, 6), ("ElectricStove", 2, 8), ("TableButcher", 2, 10),
+                ("Shelf", 7, 10), ("Shelf", 9, 10), ("Shelf", 11, 10), ("Shelf", 2, 12), ("Shelf", 4, 12), ("Shelf", 7, 12), ("Shelf", 9, 12), ("Shelf", 11, 12) })
+                Assert.True(Placed(b, def, living, col, row) != null, def + " at " + col + "," + row);
+            Assert.Equal(8, b.listerThings.ThingsOfDef(DefDatabase<ThingDef>.GetNamed("HydroponicsBasin")).Count);
+            Assert.NotNull(Placed(b, "HydroponicsBasin", c + new IntVec3(-12, 0, 12), 3, 10));
+
+            foreach (int col in new[] { 3, 7, 11 })
+                Assert.IsType<Pawn>(((Building_CryptosleepCasket)Placed(b, "CryptosleepCasket", cryo, col, 3)).innerContainer.Single());
+            Assert.NotNull(Placed(b, "ChemfuelPoweredGenerator", cryo, 4, 6));
+            Assert.NotNull(Placed(b, "ChemfuelPoweredGenerator", cryo, 9, 6));
+            ThingDef chemfuel = DefDatabase<ThingDef>.GetNamed("Chemfuel");
+            Assert.Equal(new[] { System.Math.Min(150, chemfuel.stackLimit) }, new[] { 3, 11 }.Select(col => Placed(b, "Chemfuel", cryo, col, 10).stackCount).Distinct());
+            Thing tower = Placed(b, "WaterTowerS", cryo, 4, 12);
+            Assert.Contains(((ThingWithComps)tower).GetComp<DubsBadHygiene.CompWaterStorage>(), DubsBadHygiene.PlumbingNet.For(b, DubsBadHygiene.PipeType.Water).WaterTowers);
+            Assert.NotNull(Placed(b, "WaterWellInlet", cryo, 7, 12));
+            Assert.NotNull(Placed(b, "ElectricPump", cryo, 8, 12));
+
+            foreach (var (x, z) in new[] { (-4, -4), (4, -4), (-4, 4), (4, 4) })
+                Assert.Equal("Campfire", At(b, ritual.x + x, ritual.z + z)?.defName);
+            Assert.Equal("TileMarble", b.terrainGrid.TerrainAt(ritual + new IntVec3(5, 0, -5)).defName);
+            Assert.Equal(TerrainDefOf.Concrete, b.terrainGrid.TerrainAt(ritual + new IntVec3(6, 0, -5)));
+            Assert.NotEmpty(b.listerThings.ThingsOfDef(DefDatabase<ThingDef>.GetNamed("Filth_Blood")));
+            Assert.Equal(new[] { "Wall", "HiddenConduit", "sewagePipeHidden" }, new IntVec3(c.x, 0, c.z - 6).GetThingList(b).Select(t => t.def.defName));
+        }
+
         [Fact]
         public void PrefabBasementBuildsHatchRoomBridgeLinkedElevatorAndSideRoomsThatFit()
         {

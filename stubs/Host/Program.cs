@@ -14,6 +14,8 @@ namespace Host
     public static class HostRunner
     {
         public static readonly string[] HostMods = { "Ludeon.RimWorld", "brrainz.harmony", "Dubwise.DubsBadHygiene", "OskarPotocki.VanillaFactionsExpanded.Core" };
+        /// <summary>The two host mods' stand-ins, loaded before any def is read, as the game loads every active mod's assemblies first.</summary>
+        private static readonly System.Reflection.Assembly[] HostModAssemblies = { typeof(DubsBadHygiene.PlumbingNet).Assembly, typeof(PipeSystem.PipeNetDef).Assembly };
         private static bool started;
 
         public static string FindRoot()

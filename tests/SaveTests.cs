@@ -87,5 +87,29 @@ namespace PrivateBasement.Tests
             Assert.Equal((UtilityBridgeState.ToSurface, g.maps[1]), (bridge2.state, bridge2.partner.Map));
             Assert.Equal((false, g.maps[1]), (vent2.open, vent2.partner.Map));
         }
+
+        [Fact]
+        public void SavedGameKeepsAColonistsElevatorJobMidCountdownAndItTransfersAfterTheTicksLeft()
+        {
+            Map map = TestGame.NewGame();
+            TestGame.EnterBasement(TestGame.Colonist(map));
+            Pawn op = TestGame.Colonist(map);
+            var up = (Building_ShuttleElevator)map.listerThings.ThingsOfDef(PrivateBasementDefOf.PB_IntakeElevator).Single();
+            op.jobs.TryTakeOrderedJob(Verse.AI.JobMaker.MakeJob(PrivateBasementDefOf.PB_OperateShuttleElevator, up));
+            Assert.True(TestGame.TickUntil(() => op.Position == up.InteractionCell, 200));
+            TestGame.Tick(60);
+            string file = Path.Combine(TestGame.ConfigFolder, "job-save.xml");
+            Scribe.SaveToFile(file, "savegame", Current.Game);
+
+            Map map2 = Load(file).maps[0];
+            Pawn op2 = map2.mapPawns.FreeColonistsSpawned.Single(x => x.thingIDNumber == op.thingIDNumber);
+            var up2 = (Building_ShuttleElevator)map2.listerThings.ThingsOfDef(PrivateBasementDefOf.PB_IntakeElevator).Single();
+            Assert.Equal((PrivateBasementDefOf.PB_OperateShuttleElevator, (Thing)up2), (op2.jobs.curJob?.def, op2.jobs.curJob?.targetA.Thing));
+            TestGame.Tick(119);
+            Assert.True(up2.liftIsHere);
+            TestGame.Tick(1);
+            Assert.False(up2.liftIsHere);
+            Assert.Equal(Verse.AI.JobCondition.Succeeded, op2.jobs.lastJobCondition);
+        }
     }
 }

@@ -60,6 +60,7 @@ namespace Verse
             Scribe_Defs.Look(ref kindDef, "kindDef");
             Scribe_Deep.Look(ref story, "story");
             Scribe_Deep.Look(ref timetable, "timetable");
+            Scribe_Deep.Look(ref jobs, "jobs", this);
         }
     }
 
@@ -125,13 +126,21 @@ namespace Verse.AI
     public enum JobCondition { None, Ongoing, Succeeded, Incompletable, InterruptForced }
     public enum ToilCompleteMode { Undefined, Instant, PatherArrival, Delay, Never }
 
-    public class Job
+    public class Job : IExposable
     {
         public JobDef def;
         public LocalTargetInfo targetA, targetB, targetC;
         public bool playerForced;
         public LocalTargetInfo GetTarget(TargetIndex ind) => ind == TargetIndex.A ? targetA : ind == TargetIndex.B ? targetB : targetC;
         public override string ToString() => def.defName + " " + targetA.Thing;
+
+        public void ExposeData()
+        {
+            Scribe_Defs.Look(ref def, "def");
+            Scribe_TargetInfo.Look(ref targetA, "targetA");
+            Scribe_TargetInfo.Look(ref targetB, "targetB");
+            Scribe_TargetInfo.Look(ref targetC, "targetC");
+        }
     }
 
     public static class JobMaker
@@ -228,7 +237,7 @@ namespace Verse.AI
 
         public virtual bool TryMakePreToilReservations(bool errorOnFailed) => true;
         protected abstract IEnumerable<Toil> MakeNewToils();
-        public virtual void ExposeData() { }
+        public virtual void ExposeData() { Scribe_Values.Look(ref curToilIndex, "curToilIndex", -1); }
 
         public void SetupToils()
         {
@@ -289,7 +298,7 @@ namespace Verse.AI
         }
     }
 
-    public class Pawn_JobTracker
+    public class Pawn_JobTracker : IExposable
     {
         public Pawn pawn;
         public Job curJob;
@@ -332,6 +341,17 @@ namespace Verse.AI
         }
 
         public void JobTrackerTick() => curDriver?.DriverTick();
+
+        /// <summary>The current job and its driver; once loaded, the driver's toils are made again and it goes on at its saved toil.</summary>
+        public void ExposeData()
+        {
+            Scribe_Deep.Look(ref curJob, "curJob");
+            Scribe_Deep.Look(ref curDriver, "curDriver");
+            if (Scribe.mode != LoadSaveMode.PostLoadInit || curDriver == null) return;
+            curDriver.pawn = pawn;
+            curDriver.job = curJob;
+            curDriver.SetupToils();
+        }
 
         /// <summary>Asks every think tree in priority order for a job, as the game does for an idle pawn.</summary>
         public void TryFindAndStartJob()

@@ -196,6 +196,24 @@ namespace Verse
         }
     }
 
+    /// <summary>A target is saved as its thing's reference, or else as its cell.</summary>
+    public static class Scribe_TargetInfo
+    {
+        public static void Look(ref LocalTargetInfo value, string label)
+        {
+            if (Scribe.mode == LoadSaveMode.Saving)
+                Scribe.WriteElement(label, value.HasThing ? value.Thing.GetUniqueLoadID() : value.Cell.ToString());
+            else if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                string text = Scribe.NodeAt(label)?.InnerText;
+                if (text == null) return;
+                if (text.StartsWith("(")) value = IntVec3.FromString(text);
+                else Scribe.RecordRefId(label, text);
+            }
+            else if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs && Scribe.ResolveRef<Thing>(label) is Thing thing) value = thing;
+        }
+    }
+
     public static class ScribeExtractor
     {
         /// <summary>Makes the node's class (its Class attribute, else T) and loads its variables.</summary>

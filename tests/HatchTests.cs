@@ -125,7 +125,7 @@ namespace PrivateBasement.Tests
             Assert.NotNull(Placed(b, "ChemfuelPoweredGenerator", cryo, 4, 6));
             Assert.NotNull(Placed(b, "ChemfuelPoweredGenerator", cryo, 9, 6));
             ThingDef chemfuel = DefDatabase<ThingDef>.GetNamed("Chemfuel");
-            Assert.Equal(new[] { System.Math.Min(150, chemfuel.stackLimit) }, new[] { 3, 11 }.Select(col => Placed(b, "Chemfuel", cryo, col, 10).stackCount).Distinct());
+            Assert.All(new[] { 3, 11 }, col => Assert.Equal(System.Math.Min(150, chemfuel.stackLimit), Placed(b, "Chemfuel", cryo, col, 10).stackCount));
             Thing tower = Placed(b, "WaterTowerS", cryo, 4, 12);
             Assert.Contains(((ThingWithComps)tower).GetComp<DubsBadHygiene.CompWaterStorage>(), DubsBadHygiene.PlumbingNet.For(b, DubsBadHygiene.PipeType.Water).WaterTowers);
             Assert.NotNull(Placed(b, "WaterWellInlet", cryo, 7, 12));

@@ -66,10 +66,18 @@ namespace PrivateBasement.Tests
             TestGame.Click(TestGame.Gizmo(sb, "GodMode: Unpair"));
             Assert.Null(bb.partner);
             Assert.Contains("PrivateBasement_UtilityBridge_NoPartner".Translate().ToString(), bb.GetInspectString());
+            // A bridge set alone links or pairs again, and both sides then hold one state.
+            TestGame.Click(TestGame.Gizmo(bb, "PrivateBasement_UtilityBridge_CycleState"));
+            TestGame.Tick(60);
+            Assert.Same(sb, bb.partner);
+            Assert.Equal(sb.state, bb.state);
+            TestGame.Click(TestGame.Gizmo(sb, "GodMode: Unpair"));
+            TestGame.Click(TestGame.Gizmo(bb, "PrivateBasement_UtilityBridge_CycleState"));
             TestGame.Click(TestGame.Gizmo(bb, "GodMode: Pair"));
             Choose(0);
             Assert.Same(sb, bb.partner);
             Assert.Same(bb, sb.partner);
+            Assert.Equal(bb.state, sb.state);
             DebugSettings.godMode = false;
         }
 
@@ -119,11 +127,15 @@ namespace PrivateBasement.Tests
         public void SkylightProjectsDaylightAtMirroredCellOnlyWhileOpenAndBright()
         {
             Map map = TestGame.NewGame();
-            Map basement = TestGame.EnterBasement(TestGame.Colonist(map));
+            // Opened while only another pocket map exists, the skylight still finds its basement later.
+            Map other = PocketMapUtility.GeneratePocketMap(new IntVec3(60, 1, 60), DefDatabase<MapGeneratorDef>.GetNamed("Base_Player"), null, null);
             var sky = TestGame.Spawn<Building_Skylight>(PrivateBasementDefOf.PB_Skylight, new IntVec3(30, 0, 30), map);
-            List<Thing> beams = basement.listerThings.ThingsOfDef(PrivateBasementDefOf.PB_SkylightProjector);
             TestGame.Click(TestGame.Gizmo(sky, "PrivateBasement_Skylight_Toggle"));
             Assert.True(sky.IsOpen);
+            Map basement = TestGame.EnterBasement(TestGame.Colonist(map));
+            List<Thing> beams = basement.listerThings.ThingsOfDef(PrivateBasementDefOf.PB_SkylightProjector);
+            TestGame.Tick(120);
+            Assert.Empty(other.listerThings.ThingsOfDef(PrivateBasementDefOf.PB_SkylightProjector));
             Assert.Equal(new IntVec3(30, 0, 30) + basement.Center - map.Center, beams.Single().Position);
             Assert.Contains("100%", sky.GetInspectString());
             TestGame.Tick(240);

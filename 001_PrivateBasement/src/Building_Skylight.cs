@@ -3,7 +3,7 @@
  * skylight, present only while the skylight is open and the surface sky glow is above one half.
  * SyncBasementState runs every 120 ticks and on each open or close: it finds the underground map,
  * then spawns or destroys the projector. The underground map is found by reading the pocket map's
- * source map through reflection, and the result is cached. The projector reference is saved with
+ * source map through reflection, and that match is cached. The projector reference is saved with
  * the game, and despawning the skylight removes it.
  */
 using System;
@@ -152,10 +152,12 @@ namespace PrivateBasement
                 bool sunlight = this.Map.skyManager.CurSkyGlow > 0.5f;
                 if (sunlight)
                 {
-                    // Spawns only when the reference is null, despawned or on another map, so
-                    // repeated syncs in daylight keep a single projector per skylight.
+                    // Spawns only when the reference is null, despawned or on another map, and
+                    // removes one left on another map first, so repeated syncs in daylight keep a
+                    // single projector per skylight.
                     if (projectorThing == null || !projectorThing.Spawned || projectorThing.Map != basement)
                     {
+                        DestroyProjector();
                         SpawnProjector(basement);
                     }
                 }
@@ -216,10 +218,9 @@ namespace PrivateBasement
                     }
                 }
             }
-            // Fallback is the first other pocket map of any kind, whatever its source; a null
-            // result leaves the cache empty, so the next call scans again.
-            basementCache = Find.Maps.FirstOrDefault(m => m != this.Map && m.Parent is PocketMapParent);
-            return basementCache;
+            // Fallback is the first other pocket map of any kind, whatever its source; it is not
+            // cached, so the next call scans again and finds the matching map once it exists.
+            return Find.Maps.FirstOrDefault(m => m != this.Map && m.Parent is PocketMapParent);
         }
     }
 }

@@ -125,13 +125,16 @@ namespace PrivateBasement
             if (targetMap == null) return;
 
             // Takes the first free bridge of the same def, skipping any that are already bound, so
-            // auto-linking never takes a bridge away from an existing pair.
+            // auto-linking never takes a bridge away from an existing pair. The new partner takes
+            // this bridge's state and rate, so both sides agree on which one sends.
             foreach (Thing t in targetMap.listerThings.ThingsOfDef(def))
             {
                 if (t is Building_UtilityBridge other && other != this && other.partner == null)
                 {
                     partner = other;
                     other.partner = this;
+                    other.state = state;
+                    other.transferWatts = transferWatts;
                     return;
                 }
             }
@@ -246,7 +249,8 @@ namespace PrivateBasement
             }
             this.partner = other;
             other.partner = this;
-            // The chosen bridge takes this bridge's rate; the state is not copied.
+            // The chosen bridge takes this bridge's state and rate.
+            other.state = this.state;
             other.transferWatts = this.transferWatts;
         }
 

@@ -125,16 +125,13 @@ namespace PrivateBasement
             if (targetMap == null) return;
 
             // Takes the first free bridge of the same def, skipping any that are already bound, so
-            // auto-linking never takes a bridge away from an existing pair. The new partner takes
-            // this bridge's state and rate, so both sides agree on which one sends.
+            // auto-linking never takes a bridge away from an existing pair. Linking goes through
+            // SetPair, so the new partner takes this bridge's state and rate.
             foreach (Thing t in targetMap.listerThings.ThingsOfDef(def))
             {
                 if (t is Building_UtilityBridge other && other != this && other.partner == null)
                 {
-                    partner = other;
-                    other.partner = this;
-                    other.state = state;
-                    other.transferWatts = transferWatts;
+                    SetPair(other);
                     return;
                 }
             }

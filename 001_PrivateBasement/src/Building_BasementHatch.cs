@@ -40,7 +40,7 @@ namespace PrivateBasement
         {
             if (this.locked)
             {
-                reason = (string)"PrivateBasement_HatchLocked".Translate();
+                reason = "PrivateBasement_HatchLocked".Translate();
                 return false;
             }
             // Unlocked hatches can still be refused by the base portal checks.
@@ -85,8 +85,8 @@ namespace PrivateBasement
             StringBuilder stringBuilder = new StringBuilder(base.GetInspectString());
             stringBuilder.AppendLineIfNotEmpty();
             stringBuilder.Append(this.locked
-                ? (string)"PrivateBasement_HatchLocked".Translate()
-                : (string)"PrivateBasement_HatchUnlocked".Translate());
+                ? "PrivateBasement_HatchLocked".Translate()
+                : "PrivateBasement_HatchUnlocked".Translate());
             return stringBuilder.ToString();
         }
 
@@ -166,7 +166,7 @@ namespace PrivateBasement
 
             // The message is not kept in the message history.
             Messages.Message(
-                (string)"PrivateBasement_SendAllDown_Result".Translate(sent),
+                "PrivateBasement_SendAllDown_Result".Translate(sent),
                 new TargetInfo(this.Position, map),
                 MessageTypeDefOf.NeutralEvent,
                 historical: false);

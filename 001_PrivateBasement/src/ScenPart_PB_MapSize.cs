@@ -14,7 +14,7 @@ namespace PrivateBasement
         public int mapSize = 51;
 
         public override string Summary(Scenario scen) =>
-            "PrivateBasement_ScenPart_MapSize_Summary".Translate((NamedArgument)mapSize);
+            "PrivateBasement_ScenPart_MapSize_Summary".Translate(mapSize);
 
         /// <summary>
         /// Randomising the scenario leaves the chosen size as it is.

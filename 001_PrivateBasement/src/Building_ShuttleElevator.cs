@@ -437,8 +437,7 @@ namespace PrivateBasement
         {
             get
             {
-                Building_ShuttleElevator lift = LiftSide;
-                return lift?.partner;
+                return LiftSide?.partner;
             }
         }
 
@@ -700,10 +699,7 @@ namespace PrivateBasement
                     string binding = other.partner == null ? "PrivateBasement_Pair_Free".Translate() : "PrivateBasement_Pair_Bound".Translate();
                     string label = "PrivateBasement_Pair_Candidate".Translate(other.IsBasementSide ? "PrivateBasement_Side_Basement".Translate() : "PrivateBasement_Side_Surface".Translate(),
                                                                               other.Position.ToString(), binding);
-                    // A fresh local is captured for each loop pass, so each menu option's lambda
-                    // pairs with its own pad.
-                    Building_ShuttleElevator captured = other;
-                    options.Add(new FloatMenuOption(label, () => SetPair(captured), MenuOptionPriority.Default));
+                    options.Add(new FloatMenuOption(label, () => SetPair(other), MenuOptionPriority.Default));
                 }
             }
 
@@ -802,21 +798,19 @@ namespace PrivateBasement
             // The operate gizmo's description names the partner, or a dash when the pad is
             // unpaired. Its action goes through OrderTransferJob, which needs a colonist selected
             // along with the pad.
-            Command_Action operateGizmo = new Command_Action
-                                          {
-                                              defaultLabel = "PrivateBasement_ShuttleElevator_Operate".Translate(),
-                                              defaultDesc = "PrivateBasement_ShuttleElevator_InspectPartner".Translate(partner == null ? "—" : partner.LabelCap),
-                                              icon = TransferTex,
-                                              action = OrderTransferJob
-                                          };
-            yield return operateGizmo;
+            yield return new Command_Action
+                         {
+                             defaultLabel = "PrivateBasement_ShuttleElevator_Operate".Translate(),
+                             defaultDesc = "PrivateBasement_ShuttleElevator_InspectPartner".Translate(partner == null ? "—" : partner.LabelCap),
+                             icon = TransferTex,
+                             action = OrderTransferJob
+                         };
 
-            Command_Action jumpGizmo = new Command_Action
-                                       {
-                                           defaultLabel = "PrivateBasement_ShuttleElevator_JumpPartner".Translate(),
-                                           action = delegate { CameraJumper.TryJumpAndSelect(partner); }
-                                       };
-            yield return jumpGizmo;
+            yield return new Command_Action
+                         {
+                             defaultLabel = "PrivateBasement_ShuttleElevator_JumpPartner".Translate(),
+                             action = delegate { CameraJumper.TryJumpAndSelect(partner); }
+                         };
 
             // Manual pair and unpair commands appear only in god mode.
             if (DebugSettings.godMode)

@@ -218,9 +218,7 @@ namespace PrivateBasement
                     // whether the bridge is bound.
                     string boundInfo = other.partner == null ? "PrivateBasement_Pair_Free".Translate() : "PrivateBasement_Pair_Bound".Translate();
                     string label = "PrivateBasement_Pair_Candidate".Translate(other.IsBasementSide ? "PrivateBasement_Side_Basement".Translate() : "PrivateBasement_Side_Surface".Translate(), other.Position.ToString(), boundInfo);
-                    // The lambda captures this local, so each option pairs with its own candidate.
-                    Building_UtilityBridge capture = other;
-                    options.Add(new FloatMenuOption(label, () => SetPair(capture)));
+                    options.Add(new FloatMenuOption(label, () => SetPair(other)));
                 }
             }
             if (options.Count == 0)
@@ -256,10 +254,9 @@ namespace PrivateBasement
             List<FloatMenuOption> options = new List<FloatMenuOption>();
             foreach (int watts in RatePresets)
             {
-                int captured = watts;
                 // Shows the watts with thousands grouping, for example 25000 as "25,000 W" under a
                 // culture that uses commas.
-                options.Add(new FloatMenuOption(string.Format("{0:N0} W", captured), () => SetTransferRate(captured)));
+                options.Add(new FloatMenuOption(string.Format("{0:N0} W", watts), () => SetTransferRate(watts)));
             }
             Find.WindowStack.Add(new FloatMenu(options));
         }

@@ -163,9 +163,7 @@ namespace PrivateBasement
             Room b = partner.GetRoom();
             if (a == null || b == null) return;
 
-            float ta = a.Temperature;
-            float tb = b.Temperature;
-            float diff = ta - tb;
+            float diff = a.Temperature - b.Temperature;
             // Gaps under 0.05 degrees are ignored.
             if (Mathf.Abs(diff) < 0.05f) return;
 
@@ -237,8 +235,7 @@ namespace PrivateBasement
                     if (!(thing is Building_VentDuct other) || other == this) continue;
                     string boundInfo = other.partner == null ? "PrivateBasement_Pair_Free".Translate() : "PrivateBasement_Pair_Bound".Translate();
                     string label = "PrivateBasement_Pair_Candidate".Translate(other.IsBasementSide ? "PrivateBasement_Side_Basement".Translate() : "PrivateBasement_Side_Surface".Translate(), other.Position.ToString(), boundInfo);
-                    Building_VentDuct capture = other;
-                    options.Add(new FloatMenuOption(label, () => SetPair(capture)));
+                    options.Add(new FloatMenuOption(label, () => SetPair(other)));
                 }
             }
             if (options.Count == 0)

@@ -356,14 +356,12 @@ namespace PrivateBasement
                 // Uses the hostile ancients faction when it exists, otherwise the plain ancients
                 // faction.
                 Faction ancientFaction = Faction.OfAncientsHostile ?? Faction.OfAncients;
-                PawnKindDef localKind = kind;
-                Faction localAncientFaction = ancientFaction;
 
                 // Ages come from Rand: 20–60 biological years and 2500–5000 chronological years,
                 // always at the adult stage, with relation generation turned off.
                 Pawn newborn = PawnGenerator.GeneratePawn(new PawnGenerationRequest(
-                    localKind,
-                    localAncientFaction,
+                    kind,
+                    ancientFaction,
                     PawnGenerationContext.NonPlayer,
                     forceGenerateNewPawn: true,
                     canGeneratePawnRelations: false,

@@ -168,10 +168,10 @@ namespace PrivateBasement
             if (Mathf.Abs(diff) < 0.05f) return;
 
             // True only when each duct is powered or lacks a power comp.
-            bool anyPowered = (PowerTraderComp == null || PowerTraderComp.PowerOn)
+            bool bothPowered = (PowerTraderComp == null || PowerTraderComp.PowerOn)
                             && (partner.PowerTraderComp == null || partner.PowerTraderComp.PowerOn);
 
-            float ratePerTick = anyPowered ? RatePowered : RatePassive;
+            float ratePerTick = bothPowered ? RatePowered : RatePassive;
             // For rooms at 30 and 10 degrees with 40 and 60 cells: powered gives 20*14/100 = 2.8,
             // passive gives 20*2/100 = 0.4; two 5-cell rooms powered give 28, which is clamped to
             // 4. Max(1, ...) keeps the divisor at least 1.
@@ -290,10 +290,10 @@ namespace PrivateBasement
                 {
                     // The mode label uses the same both-powered test as the transfer, so Boosted
                     // here matches the rate actually applied.
-                    bool anyPowered = (PowerTraderComp == null || PowerTraderComp.PowerOn)
+                    bool bothPowered = (PowerTraderComp == null || PowerTraderComp.PowerOn)
                                     && (partner.PowerTraderComp == null || partner.PowerTraderComp.PowerOn);
                     sb.AppendLine();
-                    sb.Append("PrivateBasement_VentDuct_Status".Translate(a.Temperature.ToStringTemperature("F1"), b.Temperature.ToStringTemperature("F1"), (anyPowered ? "PrivateBasement_VentDuct_Boosted" : "PrivateBasement_VentDuct_Passive").Translate()));
+                    sb.Append("PrivateBasement_VentDuct_Status".Translate(a.Temperature.ToStringTemperature("F1"), b.Temperature.ToStringTemperature("F1"), (bothPowered ? "PrivateBasement_VentDuct_Boosted" : "PrivateBasement_VentDuct_Passive").Translate()));
                 }
             }
             return sb.ToString();

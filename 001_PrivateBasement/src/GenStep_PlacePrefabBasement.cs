@@ -85,22 +85,22 @@ namespace PrivateBasement
             {
                 // Centre of the elevator room, 12 cells north of the hatch. The hydroponics and
                 // ritual rooms are offset from this point, not from the hatch.
-                var hydroTopCenter = center + TopRoomOffset;
+                var topCenter = center + TopRoomOffset;
 
                 // This carve also clears the hatch room's north wall row, since it lies on this
                 // room's south border; the next call rebuilds it before the door goes in.
-                CarveAround(map, hydroTopCenter, ChamberRadius);
-                BuildPerimeterWalls(map, hydroTopCenter, ChamberRadius);
+                CarveAround(map, topCenter, ChamberRadius);
+                BuildPerimeterWalls(map, topCenter, ChamberRadius);
                 // The door sits on the shared wall line: the hatch room's north wall and this
                 // room's south wall are both at center.z + 6.
                 PlaceDoor(map, new IntVec3(center.x, 0, center.z + ChamberRadius));
 
-                PlaceBasementShuttleElevator(map, hydroTopCenter, parentMap);
-                PlaceBasementHydroRoom(map, hydroTopCenter);
+                PlaceBasementShuttleElevator(map, topCenter, parentMap);
+                PlaceBasementHydroRoom(map, topCenter);
                 // Living and cryo are offset from the hatch room centre. Each room checks its own
                 // bounds and is skipped whole if any part would leave the map.
                 PlaceBasementLivingRoom(map, center);
-                PlaceBasementRitualRoom(map, hydroTopCenter);
+                PlaceBasementRitualRoom(map, topCenter);
                 PlaceBasementCryoRoom(map, center);
             }
 
@@ -359,7 +359,7 @@ namespace PrivateBasement
 
                 // Ages come from Rand: 20–60 biological years and 2500–5000 chronological years,
                 // always at the adult stage, with relation generation turned off.
-                Pawn newborn = PawnGenerator.GeneratePawn(new PawnGenerationRequest(
+                Pawn sleeper = PawnGenerator.GeneratePawn(new PawnGenerationRequest(
                     kind,
                     ancientFaction,
                     PawnGenerationContext.NonPlayer,
@@ -370,16 +370,16 @@ namespace PrivateBasement
                     fixedChronologicalAge: Rand.Range(2500f, 5000f),
                     developmentalStages: DevelopmentalStage.Adult));
 
-                if (newborn == null)
+                if (sleeper == null)
                     return;
 
                 // Apparel, equipment and inventory are destroyed so the sleeper starts with
                 // nothing. The null-conditional calls cover pawns without those trackers.
-                newborn.apparel?.DestroyAll();
-                newborn.equipment?.DestroyAllEquipment();
-                newborn.inventory?.DestroyAll();
+                sleeper.apparel?.DestroyAll();
+                sleeper.equipment?.DestroyAllEquipment();
+                sleeper.inventory?.DestroyAll();
 
-                casket.TryAcceptThing(newborn);
+                casket.TryAcceptThing(sleeper);
             }
             catch
             {
@@ -676,7 +676,7 @@ namespace PrivateBasement
         {
             try
             {
-                Pawn newborn = PawnGenerator.GeneratePawn(new PawnGenerationRequest(
+                Pawn pawn = PawnGenerator.GeneratePawn(new PawnGenerationRequest(
                     kindDef,
                     null,
                     PawnGenerationContext.NonPlayer,
@@ -685,14 +685,14 @@ namespace PrivateBasement
                     fixedBiologicalAge: 30f,
                     fixedChronologicalAge: 30f));
 
-                if (newborn == null)
+                if (pawn == null)
                     return;
 
-                GenSpawn.Spawn(newborn, pos, map, WipeMode.Vanish);
-                newborn.Kill(null);
+                GenSpawn.Spawn(pawn, pos, map, WipeMode.Vanish);
+                pawn.Kill(null);
 
                 // Advance rot so the corpse appears dried out.
-                var corpse = newborn.Corpse;
+                var corpse = pawn.Corpse;
                 if (corpse != null)
                 {
                     // Only done when the corpse has a rottable comp; otherwise the corpse is left
@@ -714,7 +714,7 @@ namespace PrivateBasement
         {
             // The two arrays are parallel: entry i spawns at offset i. These are the north-west,
             // north-east and south cells of the etching ring.
-            string[] raceDefNames = { "Fingerspike", "Fingerspike", "Trispike" };
+            string[] kindDefNames = { "Fingerspike", "Fingerspike", "Trispike" };
             IntVec3[] offsets =
             {
                 new IntVec3(-2, 0,  2),
@@ -724,9 +724,9 @@ namespace PrivateBasement
 
             var entityFaction = Faction.OfEntities;
 
-            for (int i = 0; i < raceDefNames.Length; i++)
+            for (int i = 0; i < kindDefNames.Length; i++)
             {
-                var kindDef = DefDatabase<PawnKindDef>.GetNamedSilentFail(raceDefNames[i]);
+                var kindDef = DefDatabase<PawnKindDef>.GetNamedSilentFail(kindDefNames[i]);
                 if (kindDef == null)
                     continue;
 
